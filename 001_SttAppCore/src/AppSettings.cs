@@ -30,7 +30,7 @@ public sealed class AppSettings
     /// <summary>
     /// Evaluated on every access, so each Load and Save looks up the AppData folder again.
     /// </summary>
-    private static string Path_ => System.IO.Path.Combine(
+    internal static string Path_ => System.IO.Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Selnotra", "settings.json");
 
     /// <summary>

@@ -1,0 +1,8 @@
+namespace SttApp.Core;
+
+public enum DictationMode
+{
+    PushToTalk,
+    Toggle,
+    WakePhrase,
+}
