@@ -68,12 +68,11 @@ public static class AccountServer
         });
         static Account Caller(HttpContext context) => (Account)context.Items[nameof(Account)]!;
 
-        authorized.MapGet("/me", (HttpContext context) => Results.Json(new
+        authorized.MapGet("/me", (HttpContext context) =>
         {
-            user = new { email = Caller(context).Email },
-            usage = new { usedSeconds = Caller(context).UsedSeconds },
-            requireVerification = true,
-        }));
+            var a = Caller(context);
+            return Results.Json(new { user = new { email = a.Email }, usage = new { usedSeconds = a.UsedSeconds }, requireVerification = true });
+        });
 
         authorized.MapPost("/auth/resend", () => Results.Json(new { }));
 
