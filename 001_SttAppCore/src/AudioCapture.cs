@@ -22,6 +22,7 @@ public sealed class AudioCapture : IDisposable
     /// <summary>Raised on a background thread when the capture stops unexpectedly (e.g. device unplugged).</summary>
     public event Action<Exception?>? Stopped;
 
+    private MMDevice? _device;
     private WasapiCapture? _capture;
     private BufferedWaveProvider? _buffer;
     private IWaveProvider? _pcm16;
@@ -37,9 +38,9 @@ public sealed class AudioCapture : IDisposable
     {
         // Stopping first makes Start restartable and ensures only one pump thread reads the chain.
         Stop();
-        var device = ResolveDevice(deviceName);
+        _device = ResolveDevice(deviceName);
 
-        _capture = new WasapiCapture(device, useEventSync: true, audioBufferMillisecondsLength: 50);
+        _capture = new WasapiCapture(_device, useEventSync: true, audioBufferMillisecondsLength: 50);
         var captureFormat = _capture.WaveFormat;
         // Holds up to 3 seconds of device-format audio; when the pump falls behind, new samples
         // are dropped rather than blocking the capture thread.
@@ -110,6 +111,8 @@ public sealed class AudioCapture : IDisposable
             try { _capture.Dispose(); } catch { }
             _capture = null;
         }
+        try { _device?.Dispose(); } catch { }
+        _device = null;
         // Waits at most 200 ms; a pump still inside Read may outlive this call briefly.
         try { _pump?.Join(200); } catch { }
         _pump = null;
@@ -135,7 +138,7 @@ public sealed class AudioCapture : IDisposable
     /// </summary>
     internal static MMDevice ResolveDevice(string? friendlyName)
     {
-        var enumerator = new MMDeviceEnumerator();
+        using var enumerator = new MMDeviceEnumerator();
         if (!string.IsNullOrEmpty(friendlyName))
         {
             foreach (var d in enumerator.EnumerateAudioEndPoints(DataFlow.Capture, DeviceState.Active))
