@@ -30,7 +30,7 @@ public sealed class AppSettings
     /// <summary>
     /// Evaluated on every access, so each Load and Save looks up the AppData folder again.
     /// </summary>
-    internal static string Path_ => System.IO.Path.Combine(
+    internal static string FilePath => System.IO.Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Selnotra", "settings.json");
 
     /// <summary>
@@ -44,8 +44,8 @@ public sealed class AppSettings
         {
             // A missing file, unreadable JSON or a "null" document all yield defaults; nothing is
             // written back until Save.
-            if (File.Exists(Path_))
-                return JsonSerializer.Deserialize<AppSettings>(File.ReadAllText(Path_)) ?? new AppSettings();
+            if (File.Exists(FilePath))
+                return JsonSerializer.Deserialize<AppSettings>(File.ReadAllText(FilePath)) ?? new AppSettings();
         }
         catch { /* corrupt file -> defaults */ }
         return new AppSettings();
@@ -53,10 +53,10 @@ public sealed class AppSettings
 
     public void Save()
     {
-        Directory.CreateDirectory(System.IO.Path.GetDirectoryName(Path_)!);
+        Directory.CreateDirectory(System.IO.Path.GetDirectoryName(FilePath)!);
         // Overwrites the whole file in one call; a failure here propagates to the caller rather
         // than being swallowed.
-        File.WriteAllText(Path_, JsonSerializer.Serialize(this, JsonOpts));
+        File.WriteAllText(FilePath, JsonSerializer.Serialize(this, JsonOpts));
     }
 }
 

@@ -11,7 +11,7 @@ namespace SttApp.Core;
 public static class SecureStore
 {
     private static string PathOf(string key) =>
-        Path.Combine(Path.GetDirectoryName(AppSettings.Path_)!, key);
+        Path.Combine(Path.GetDirectoryName(AppSettings.FilePath)!, key);
 
     /// <summary>Null when the file is missing or can't be read or unprotected.</summary>
     public static string? Load(string key)
