@@ -41,10 +41,9 @@ public sealed class AudioCapture : IDisposable
         _device = ResolveDevice(deviceName);
 
         _capture = new WasapiCapture(_device, useEventSync: true, audioBufferMillisecondsLength: 50);
-        var captureFormat = _capture.WaveFormat;
         // Holds up to 3 seconds of device-format audio; when the pump falls behind, new samples
         // are dropped rather than blocking the capture thread.
-        _buffer = new BufferedWaveProvider(captureFormat)
+        _buffer = new BufferedWaveProvider(_capture.WaveFormat)
         {
             ReadFully = false,
             DiscardOnBufferOverflow = true,
@@ -62,7 +61,7 @@ public sealed class AudioCapture : IDisposable
         // come last.
         ISampleProvider s = _buffer.ToSampleProvider();
         s = new MonoMixSampleProvider(s);                 // downmix to mono
-        s = new WdlResamplingSampleProvider(s, 16000);    // high-quality resample
+        s = new WdlResamplingSampleProvider(s, Format.SampleRate); // high-quality resample
         _pcm16 = new SampleToWaveProvider16(s);           // float -> int16
 
         _capture.StartRecording();

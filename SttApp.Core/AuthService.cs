@@ -19,14 +19,12 @@ public sealed class AuthService
 
     public async Task<AuthResult> LoginAsync(string email, string password, CancellationToken ct = default)
     {
-        var r = await _api.LoginAsync(email, password, ct);
-        return Apply(r);
+        return Apply(await _api.LoginAsync(email, password, ct));
     }
 
     public async Task<AuthResult> RegisterAsync(string email, string password, CancellationToken ct = default)
     {
-        var r = await _api.RegisterAsync(email, password, ct);
-        return Apply(r);
+        return Apply(await _api.RegisterAsync(email, password, ct));
     }
 
     /// <summary>Attempt to restore the session from the stored refresh token.</summary>
